@@ -8,6 +8,17 @@ namespace org.ElvoMex.Internal.Transports
 
         private Client _telepathyClient;
 
+        public override void Init(TcpConfig config, Action connect, Action disconnect, Action<byte[]> receive)
+        {
+            base.Init(config, connect, disconnect, receive);
+            _telepathyClient = new Client
+            {
+                OnConnected = OnConnected,
+                OnData = OnReceiveTelepathy,
+                OnDisconnected = OnDisconnected
+            };
+        }
+
         public override void Connect()
         {
             _telepathyClient.Connect(Config.Host, Config.Port);
