@@ -29,10 +29,11 @@ namespace Example
             EchoServer server = new EchoServer();
             server.Start();
             TcpConfig config = NewConfig(server.Port);
+            string[] texts = args[2..];
 
             EchoClient client = new EchoClient();
             client.Init(config, LogManager.GetLogger(typeof(EchoClient)));
-            foreach (string text in args[2..])
+            foreach (string text in texts)
             {
                 string result = null;
                 EchoRequest request = new EchoRequest { Trx = ByteString.CopyFrom(Guid.NewGuid().ToByteArray()), Text = text };
@@ -46,9 +47,9 @@ namespace Example
             NativeTcpTransport transport = new NativeTcpTransport();
             transport.Init(config, null, null, frames.Enqueue);
             WaitFor(transport.IsConnected, transport.Update);
-            foreach (string text in args[2..])
+            foreach (string text in texts)
                 transport.Send(Encoding.UTF8.GetBytes(text));
-            WaitFor(() => frames.Count == args.Length - 2, transport.Update);
+            WaitFor(() => frames.Count == texts.Length, transport.Update);
             foreach (byte[] frame in frames)
                 Console.WriteLine($"NativeTcpTransport: {Encoding.UTF8.GetString(frame)}");
             transport.Dispose();
