@@ -31,7 +31,7 @@ namespace Tests
                 server.Stop();
                 Assert.True(Program.WaitFor(() => !transport.IsConnected(), transport.Update));
                 server.Start(server.Port);
-                Assert.True(Program.WaitFor(transport.IsConnected, transport.Update, 10000));
+                Assert.True(Program.WaitFor(transport.IsConnected, transport.Update, 1000));
                 transport.Send(Encoding.UTF8.GetBytes("three"));
                 Assert.True(Program.WaitFor(() => frames.Count == 3, transport.Update));
             }

@@ -116,8 +116,9 @@ namespace org.ElvoMex.ToolsWebGL
                 case RuntimePlatform.WindowsPlayer:
                 case RuntimePlatform.OSXPlayer:
                 case RuntimePlatform.LinuxPlayer:
-                case RuntimePlatform.WebGLPlayer:
                     return PlatformType.PC;
+                case RuntimePlatform.WebGLPlayer:
+                    return Application.isMobilePlatform ? PlatformType.OtherMobile : PlatformType.PC;
                 default:
                     return PlatformType.Unknown;
             }

@@ -16,6 +16,7 @@ namespace UnityEngine
     {
         public static RuntimePlatform platform { get; set; }
         public static string absoluteURL { get; set; } = string.Empty;
+        public static bool isMobilePlatform { get; set; }
     }
 
     public static class Screen

@@ -410,9 +410,12 @@ namespace org.ElvoMex.Internal.Transports
 
         private void CloseConnection()
         {
+            Thread readerThread;
             // ИСПРАВЛЕНО: Используем существующий _clientLock для thread safety
             lock (_clientLock)
             {
+                readerThread = _readerThread;
+                _readerThread = null;
                 try
                 {
                     _stream?.Close();
@@ -422,17 +425,16 @@ namespace org.ElvoMex.Internal.Transports
                     _client?.Close();
                     _client?.Dispose();
                     _client = null;
-
-                    if (_readerThread != null && _readerThread.IsAlive)
-                    {
-                        _readerThread.Join(THREAD_JOIN_TIMEOUT_MS); // Фикс: увеличенный timeout для graceful shutdown
-                        _readerThread = null;
-                    }
                 }
                 catch
                 {
                     // Игнорируем ошибки закрытия
                 }
+            }
+
+            if (readerThread != null && readerThread.IsAlive && readerThread != Thread.CurrentThread)
+            {
+                readerThread.Join(THREAD_JOIN_TIMEOUT_MS); // Фикс: увеличенный timeout для graceful shutdown
             }
     }
 
