@@ -136,7 +136,7 @@ namespace org.ElvoMex.Internal.Transports
                             _stream.Write(_sendBuffer, 0, 4 + length);
                             _stream.Flush();
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             return;
                         }
@@ -279,7 +279,7 @@ namespace org.ElvoMex.Internal.Transports
                 _lastKeepaliveCheck = DateTime.Now;
                 OnConnected();
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 _reconnectAttempts++;
                 CloseConnection();
@@ -357,7 +357,7 @@ namespace org.ElvoMex.Internal.Transports
                     {
                         break;
                     }
-                    catch (Exception ex) // Фикс: обработка других ошибок, включая NullReferenceException
+                    catch (Exception) // Фикс: обработка других ошибок, включая NullReferenceException
                     {
                         break;
                     }
