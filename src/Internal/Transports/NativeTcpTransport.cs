@@ -6,14 +6,14 @@ using log4net;
 
 namespace org.ElvoMex.Internal.Transports
 {
-    // ИСПРАВЛЕННЫЙ чистый TCP транспорт с правильной обработкой реконнектов и работы с байтами
+    // Чистый TCP транспорт с обработкой реконнектов и работы с байтами
     public class NativeTcpTransport : ATcpTransport
     {
         // Константы для таймаутов и производительности
         private const int CONNECTION_TIMEOUT_MS = 5000;        // Таймаут подключения
         private const int THREAD_JOIN_TIMEOUT_MS = 2000;       // Таймаут ожидания завершения потока
         private const int READER_SLEEP_MS = 0;                 // Задержка в reader cycle (0 = максимальная производительность)
-        private const int KEEPALIVE_INTERVAL_MS = 30000;       // Интервал keepalive проверки (теперь редко)
+        private const int KEEPALIVE_INTERVAL_MS = 30000;       // Интервал keepalive проверки
         private const int POLL_TIMEOUT_MICROSECONDS = 100;     // Timeout для Socket.Poll в микросекундах
         private const int MAX_MESSAGE_SIZE = 8192;             // Максимальный размер одного сообщения
 
@@ -36,7 +36,6 @@ namespace org.ElvoMex.Internal.Transports
         private DateTime _lastKeepaliveCheck = DateTime.Now;
         private volatile bool _isReconnecting;
 
-        // ИСПРАВЛЕНО: Убрана двойная инициализация, только один вызов connect
         public override void Init(TcpConfig config, Action connect, Action disconnect, Action<byte[]> receive)
         {
             base.Init(config, connect, disconnect, receive);
@@ -44,7 +43,7 @@ namespace org.ElvoMex.Internal.Transports
             _userDisconnected = false;
             _shouldBeConnected = true;
 
-            // ИСПРАВЛЕНО: Одно место для начального подключения
+            // Одно место для начального подключения
             TryConnect();
         }
 
@@ -62,7 +61,7 @@ namespace org.ElvoMex.Internal.Transports
             
             DateTime now = DateTime.Now;
 
-            // ИСПРАВЛЕНО: Всегда проверяем реконнект если должны быть подключены
+            // Всегда проверяем реконнект если должны быть подключены
             if (_shouldBeConnected && !IsConnected() && !_isReconnecting)
             {
                 CheckAndTriggerReconnect();
@@ -74,7 +73,7 @@ namespace org.ElvoMex.Internal.Transports
                 HandleConnectionLost();
             }
 
-            // ОПТИМИЗАЦИЯ: Keepalive проверка только периодически, а не каждый Update
+            // Keepalive проверка только периодически, а не каждый Update
             if (IsConnected() && (now - _lastKeepaliveCheck).TotalMilliseconds > KEEPALIVE_INTERVAL_MS)
             {
                 _lastKeepaliveCheck = now;
@@ -94,16 +93,16 @@ namespace org.ElvoMex.Internal.Transports
             CloseConnection();
         }
 
-        // ИСПРАВЛЕННАЯ отправка с правильной сериализацией
+        // Отправка с сериализацией длины сообщения
         public override void Send(byte[] data)
         {
             if (_disposed || _userDisconnected || data == null || data.Length == 0) return;
-            if (data.Length > MAX_MESSAGE_SIZE) return; // Фикс: проверяем размер сообщения
+            if (data.Length > MAX_MESSAGE_SIZE) return; // Проверяем размер сообщения
 
             // Используем отдельный lock для отправки, чтобы не блокировать другие операции
             lock (_sendLock)
             {
-                // ОПТИМАЛЬНАЯ ОПТИМИЗАЦИЯ: Используем существующий переиспользуемый буфер
+                // Используем существующий переиспользуемый буфер
                 int requiredSize = data.Length + 4; // 4 байта длина + данные
                 
                 // Подготавливаем буфер только если нужно, избегаем выделения памяти
@@ -120,8 +119,6 @@ namespace org.ElvoMex.Internal.Transports
                     {
                         try
                         {
-                            // ОПТИМАЛЬНАЯ ОПТИМИЗАЦИЯ: Используем существующий переиспользуемый буфер
-
                             // Записываем длину сообщения (LittleEndian) напрямую
                             int length = data.Length;
                             _sendBuffer[0] = (byte)(length & 0xFF);
@@ -185,7 +182,7 @@ namespace org.ElvoMex.Internal.Transports
         {
             DateTime now = DateTime.Now;
 
-            // УЛУЧШЕННЫЙ экспоненциальный backoff с полным jitter (миллисекунды)
+            // Экспоненциальный backoff с полным jitter (миллисекунды)
             int baseDelayMs = RECONNECT_BASE_DELAYS[Math.Min(_reconnectAttempts, RECONNECT_BASE_DELAYS.Length - 1)];
 
             // Full Jitter: ±25% от базовой задержки (миллисекунды)
@@ -206,12 +203,12 @@ namespace org.ElvoMex.Internal.Transports
             OnDisconnected();
         }
 
-        // ИСПРАВЛЕННЫЙ connect без дублирования вызовов и без блокировки Update
+        // Connect без дублирования вызовов и без блокировки Update
         private void TryConnect()
         {
             if (_disposed || _userDisconnected || !_shouldBeConnected || _isReconnecting) return;
 
-            // ИСПРАВЛЕНО: Проверяем соединение ДО попытки подключения
+            // Проверяем соединение ДО попытки подключения
             if (IsConnected())
             {
                 _reconnectAttempts = 0; // Сразу сбрасываем попытки
@@ -221,7 +218,7 @@ namespace org.ElvoMex.Internal.Transports
             _lastReconnectAttempt = DateTime.Now;
             _isReconnecting = true;
 
-            // ИСПРАВЛЕНО: ВСЕ блокирующие операции в фоновом потоке, Update никогда не блокируется
+            // ВСЕ блокирующие операции в фоновом потоке, Update никогда не блокируется
             ThreadPool.QueueUserWorkItem(_ => ConnectWorker());
         }
 
@@ -241,7 +238,7 @@ namespace org.ElvoMex.Internal.Transports
                 // Включаем keepalive на уровне сокета
                 _client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
                 
-                // Фикс по документации: отключаем Nagle algorithm для снижения latency
+                // Отключаем Nagle algorithm для снижения latency
                 _client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay, true);
 
                 // Неблокирующее подключение с таймаутом
@@ -290,7 +287,7 @@ namespace org.ElvoMex.Internal.Transports
             }
         }
 
-        // ИСПРАВЛЕННЫЙ reader с правильной обработкой таймаутов
+        // Reader с обработкой таймаутов
         private void ReaderWorker()
         {
             try
@@ -345,19 +342,19 @@ namespace org.ElvoMex.Internal.Transports
                             }
                         }
                     }
-                    catch (ObjectDisposedException) // Фикс: обработка ObjectDisposedException
+                    catch (ObjectDisposedException)
                     {
                         break;
                     }
-                    catch (System.IO.IOException) // Фикс: обработка IOException
+                    catch (System.IO.IOException)
                     {
                         break;
                     }
-                    catch (SocketException) // Фикс: обработка SocketException
+                    catch (SocketException)
                     {
                         break;
                     }
-                    catch (Exception) // Фикс: обработка других ошибок, включая NullReferenceException
+                    catch (Exception) // Другие ошибки, включая NullReferenceException
                     {
                         break;
                     }
@@ -365,7 +362,7 @@ namespace org.ElvoMex.Internal.Transports
             }
             finally
             {
-                // ИСПРАВЛЕНО: Всегда запускаем reconnect, даже если соединение обрывается
+                // Всегда запускаем reconnect, даже если соединение обрывается
                 if (!_disposed && !_userDisconnected && _shouldBeConnected)
                 {
                     HandleConnectionLost();
@@ -373,7 +370,6 @@ namespace org.ElvoMex.Internal.Transports
             }
         }
 
-        // ИСПРАВЛЕНО отсутствующий break и race condition
         private void ProcessMessages()
         {
             while (_messageBuffer.AvailableToRead >= 4) // Минимум для длины
@@ -383,7 +379,7 @@ namespace org.ElvoMex.Internal.Transports
                 _messageBuffer.Peek(lengthBytes, 0, 4);
                 int messageLength = BitConverter.ToInt32(lengthBytes, 0);
 
-                if (messageLength < 0 || messageLength > MAX_MESSAGE_SIZE) // Фикс: проверка на отрицательную длину и максимальный размер
+                if (messageLength < 0 || messageLength > MAX_MESSAGE_SIZE) // Проверка на отрицательную длину и максимальный размер
                 {
                     _messageBuffer.Clear(); // Очищаем испорченный буфер
                     return;
@@ -411,7 +407,7 @@ namespace org.ElvoMex.Internal.Transports
         private void CloseConnection()
         {
             Thread readerThread;
-            // ИСПРАВЛЕНО: Используем существующий _clientLock для thread safety
+            // Используем существующий _clientLock для thread safety
             lock (_clientLock)
             {
                 readerThread = _readerThread;
@@ -434,7 +430,7 @@ namespace org.ElvoMex.Internal.Transports
 
             if (readerThread != null && readerThread.IsAlive && readerThread != Thread.CurrentThread)
             {
-                readerThread.Join(THREAD_JOIN_TIMEOUT_MS); // Фикс: увеличенный timeout для graceful shutdown
+                readerThread.Join(THREAD_JOIN_TIMEOUT_MS); // Timeout для graceful shutdown
             }
     }
 
@@ -452,7 +448,7 @@ namespace org.ElvoMex.Internal.Transports
         }
     }
 
-    // ЭФФЕКТИВНЫЙ circular buffer для высокопроизводительного TCP-транспорта
+    // Circular buffer для высокопроизводительного TCP-транспорта
     // Использует кольцевой алгоритм вместо постоянного копирования данных
     internal class CircularBuffer
     {
@@ -493,20 +489,18 @@ namespace org.ElvoMex.Internal.Transports
             }
         }
 
-        // ИСПРАВЛЕНО: Write с правильным увеличением буфера
+        // Запись данных с увеличением буфера
         public void Write(byte[] data, int offset, int count)
         {
             if (data == null || count <= 0) return;
 
             lock (_lock)
             {
-                // ФИКС: Проверяем место в ПРАВИЛЬНОМ порядке
                 if (count > AvailableToWrite)
                 {
                     ExpandBuffer(count);
                 }
 
-                // Теперь СКОПИРОВАНИЕ: уже experted space в буфере
                 if (_writePos + count <= _capacity)
                 {
                     // Копируем без обертывания
@@ -526,7 +520,7 @@ namespace org.ElvoMex.Internal.Transports
             }
         }
 
-        // Чтение данных из буфера (с изменением состояния) - уже корректно
+        // Чтение данных из буфера (с изменением состояния)
         public int Read(byte[] data, int offset, int count)
         {
             if (data == null || count <= 0) return 0;
@@ -611,7 +605,7 @@ namespace org.ElvoMex.Internal.Transports
             
             if (_count > 0)
             {
-                // Копируем существующие данные в новый буфер (теперь data структура будет неискаженной)
+                // Копируем существующие данные в новый буфер
                 if (_readPos + _count <= _capacity)
                 {
                     Buffer.BlockCopy(_buffer, _readPos, newBuffer, 0, _count);
