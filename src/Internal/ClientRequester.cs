@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using org.ElvoMex.Internal.Transports;
 using org.ElvoMex.Tools.Internal;
 using org.ElvoMex.Tools.Internal.Proto.PHttp;
@@ -17,7 +16,7 @@ namespace org.ElvoMex.Internal
         private readonly ATcpTransport _transport;
         private readonly ClientRequestCollection<RQ, RS> _requests = new ClientRequestCollection<RQ, RS>();
         private CompositeDisposable _reconnectDisposables = new CompositeDisposable();
-        protected log4net.ILog Log { get; private set; }
+        protected ILog Log { get; private set; }
 
         private TcpConfig _config;
         private bool _shouldReconnect = true;

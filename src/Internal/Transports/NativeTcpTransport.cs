@@ -1,8 +1,7 @@
 using System;
 using System.Net.Sockets;
 using System.Threading;
-using Telepathy;
-using log4net;
+using org.ElvoMex.Tools.Internal;
 
 namespace org.ElvoMex.Internal.Transports
 {

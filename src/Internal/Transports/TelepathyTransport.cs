@@ -1,5 +1,6 @@
 using System;
 using Telepathy;
+using org.ElvoMex.Tools.Internal;
 
 namespace org.ElvoMex.Internal.Transports
 {
