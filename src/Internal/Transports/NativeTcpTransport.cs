@@ -25,7 +25,7 @@ namespace org.ElvoMex.Internal.Transports
         private readonly Random _jitterRandom = new Random();
         private readonly CircularBuffer _messageBuffer = new CircularBuffer(16384);
         private readonly byte[] _readBuffer = new byte[8192];
-        private byte[] _sendBuffer = new byte[8196];
+        private byte[] _sendBuffer = new byte[MAX_MESSAGE_SIZE + 4];
         private Thread _readerThread;
         private CancellationTokenSource _cancellationTokenSource;
         private volatile bool _disposed;
