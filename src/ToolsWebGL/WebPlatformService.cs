@@ -203,7 +203,7 @@ namespace org.ElvoMex.ToolsWebGL
         }
 
         /// <summary>
-        /// Получение названия браузера (как объект)
+        /// Получение названия браузера
         /// </summary>
         public string GetBrowserName()
         {
@@ -211,7 +211,7 @@ namespace org.ElvoMex.ToolsWebGL
         }
 
         /// <summary>
-        /// Получение название ОС (как объект)
+        /// Получение названия ОС
         /// </summary>
         public string GetOSName()
         {
