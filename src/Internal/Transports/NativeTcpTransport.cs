@@ -431,7 +431,7 @@ namespace org.ElvoMex.Internal.Transports
             {
                 readerThread.Join(THREAD_JOIN_TIMEOUT_MS); // Timeout для graceful shutdown
             }
-    }
+        }
 
         public override void Dispose()
         {
