@@ -24,7 +24,7 @@ namespace org.ElvoMex.Internal.Transports
         private DateTime _lastReconnectAttempt = DateTime.MinValue;
         private readonly Random _jitterRandom = new Random();
         private readonly CircularBuffer _messageBuffer = new CircularBuffer(16384);
-        private readonly byte[] _readBuffer = new byte[8192];
+        private readonly byte[] _readBuffer = new byte[MAX_MESSAGE_SIZE];
         private byte[] _sendBuffer = new byte[MAX_MESSAGE_SIZE + 4];
         private Thread _readerThread;
         private CancellationTokenSource _cancellationTokenSource;
