@@ -556,18 +556,17 @@ namespace org.ElvoMex.Internal.Transports
             lock (_lock)
             {
                 int available = Math.Min(count, _count);
-                int tempReadPos = _readPos;
                 
-                if (tempReadPos + available <= _capacity)
+                if (_readPos + available <= _capacity)
                 {
                     // Копируем без обертывания
-                    Buffer.BlockCopy(_buffer, tempReadPos, data, offset, available);
+                    Buffer.BlockCopy(_buffer, _readPos, data, offset, available);
                 }
                 else
                 {
                     // Нужно обернуться: копируем частями
-                    int firstPart = _capacity - tempReadPos;
-                    Buffer.BlockCopy(_buffer, tempReadPos, data, offset, firstPart);
+                    int firstPart = _capacity - _readPos;
+                    Buffer.BlockCopy(_buffer, _readPos, data, offset, firstPart);
                     Buffer.BlockCopy(_buffer, 0, data, offset + firstPart, available - firstPart);
                 }
             }
