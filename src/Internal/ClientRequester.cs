@@ -166,13 +166,10 @@ namespace org.ElvoMex.Internal
             if (_config.Compression && payloadBytes.Length > _config.CompressionFromSize)
             {
                 packet.Compression = PHTTPCompressionType.Gzip;
-                byte[] compressedBytes = InternalUtils.Compress(payloadBytes);
-                packet.Payload = ByteString.CopyFrom(compressedBytes);
+                packet.Payload = ByteString.CopyFrom(InternalUtils.Compress(payloadBytes));
             }
 
-            PHTTPPacket encoded = CryptoEncode(packet);
-
-            return encoded.ToByteArray();
+            return CryptoEncode(packet).ToByteArray();
         }
 
         private void OnDataReceived(byte[] data)
