@@ -111,7 +111,6 @@ namespace org.ElvoMex.Internal.Transports
                     _sendBuffer = new byte[newSize];
                 }
 
-                // Copy client reference to avoid race conditions
                 lock (_clientLock)
                 {
                     if (_stream != null && IsConnected())
